@@ -67,16 +67,16 @@ internal sealed class QueueCompleter
                 if (task == null || !original.TryGetValue(task, out before) || task.count > before) { result.Reason = "The queue changed; click Complete Queue again for new work."; break; }
                 if (!Valid(task) || !task.itemEnough || (task.parentTaskIndex >= 0 && (task.parentTaskIndex == 0 || task.parentTaskIndex >= forge.tasks.Count || !original.ContainsKey(forge.tasks[task.parentTaskIndex]))))
                 { result.Reason = "Missing inputs or invalid task state; remaining work was preserved."; break; }
-                int before2 = task.count, bestTick = task.tick;
+                int countBefore = task.count, tickBefore = task.tick;
                 // Lifting tick to at least tickSpend makes one advance finish a cycle. For
                 // example, tick 10 with tickSpend 60 becomes 60.
-                task.tick = Math.Max(bestTick, task.tickSpend);
+                task.tick = Math.Max(tickBefore, task.tickSpend);
                 try { advance(forge, tick); }
                 catch (Exception exception)
-                { if (task.count == before2) task.tick = bestTick; result.Error = exception; result.Reason = "Native crafting raised an error; completion stopped."; break; }
+                { if (task.count == countBefore) task.tick = tickBefore; result.Error = exception; result.Reason = "Native crafting raised an error; completion stopped."; break; }
                 // Each advance must lower the count by exactly one.
-                if (task.count != before2 - 1)
-                { if (task.count == before2) task.tick = bestTick; result.Reason = "Native crafting made no expected progress; remaining work was preserved."; break; }
+                if (task.count != countBefore - 1)
+                { if (task.count == countBefore) task.tick = tickBefore; result.Reason = "Native crafting made no expected progress; remaining work was preserved."; break; }
                 // The snapshot follows each cycle so the growth check compares against the new
                 // count.
                 original[task] = task.count;
