@@ -1,6 +1,7 @@
 using BepInEx;
 using HarmonyLib;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
@@ -129,7 +130,7 @@ public sealed class Plugin : BaseUnityPlugin
 
 internal sealed class RecipeAccess
 {
-    private readonly System.Collections.Generic.HashSet<RecipeProto> changed = new System.Collections.Generic.HashSet<RecipeProto>();
+    private readonly HashSet<RecipeProto> changed = new HashSet<RecipeProto>();
 
     internal static bool Eligible(RecipeProto recipe)
     {
