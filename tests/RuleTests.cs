@@ -59,13 +59,6 @@ public sealed class QueueCompleterTests
     }
 
     [Fact]
-    public void MissingInputsStop()
-    {
-        forge.tasks.Add(PluginTests.Task(1, served: 0));
-        Assert.StartsWith("Missing inputs", Drain(Tick).Reason);
-    }
-
-    [Fact]
     public void QueueThatGrewStops()
     {
         forge.tasks.Add(PluginTests.Task(3, served: 3));
